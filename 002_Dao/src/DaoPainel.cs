@@ -69,12 +69,13 @@ namespace Dao
                     chamada.Senha = dt["Senha"].ToString();
                 }
                 // With ChamarNome on, only the first and last words are kept, for example "Ana
-                // Maria Souza" becomes "Ana Souza"; a single word shows twice, as in "Ana Ana".
+                // Maria Souza" becomes "Ana Souza"; a single word, as in "Ana", stays as it is.
                 if (configuracao.ChamarNome && !String.IsNullOrEmpty(dt["Nome"].ToString()))
                 {
                     chamada.Nome = dt["Nome"].ToString();
                     String[] nomePartes = chamada.Nome.Split(' ');
-                    chamada.Nome = String.Format("{0} {1}", nomePartes[0], nomePartes[nomePartes.Length - 1]);
+                    if (nomePartes.Length > 1)
+                        chamada.Nome = String.Format("{0} {1}", nomePartes[0], nomePartes[nomePartes.Length - 1]);
                 }
                 if (!String.IsNullOrEmpty(dt["DataHoraShow"].ToString()))
                 {
