@@ -98,7 +98,7 @@ namespace SqlServer
                         {
                             var (tipo, dados) = Ler(ssl);
                             if (tipo == 0x01)
-                                Enviar(ssl, Executar(Encoding.Unicode.GetString(dados, Cabecalhos(dados), dados.Length - Cabecalhos(dados)), new List<(string, object)>()));
+                                Enviar(ssl, Executar(Encoding.Unicode.GetString(dados.AsSpan(Cabecalhos(dados))), new List<(string, object)>()));
                             else if (tipo == 0x03)
                                 Enviar(ssl, Rpc(dados));
                             else if (tipo == 0x06)
