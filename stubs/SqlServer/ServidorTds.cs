@@ -290,7 +290,7 @@ namespace SqlServer
         }
 
         // One message: the payloads of its packets up to the one marked end of message.
-        private static (byte Tipo, byte[] Dados) Ler(Stream s)
+        internal static (byte Tipo, byte[] Dados) Ler(Stream s)
         {
             var dados = new MemoryStream();
             var cabecalho = new byte[8];
@@ -344,10 +344,7 @@ namespace SqlServer
                 return rede.Read(buffer, offset, count);
             if (posicao == pendente.Length)
             {
-                var cabecalho = new byte[8];
-                rede.ReadExactly(cabecalho, 0, 8);
-                pendente = new byte[(cabecalho[2] << 8 | cabecalho[3]) - 8];
-                rede.ReadExactly(pendente, 0, pendente.Length);
+                pendente = ServidorTds.Ler(rede).Dados;
                 posicao = 0;
             }
             int lidos = Math.Min(count, pendente.Length - posicao);
