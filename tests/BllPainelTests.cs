@@ -100,9 +100,10 @@ namespace Tests
             Assert.True(new ConexaoMSSQL(bll.configuracao.Conexao).TestarConexao());
 
             File.Delete(Ambiente.ArquivoConfig);
-            new BllPainel();
+            var modelo = new BllPainel();
             Assert.Equal(new Configuracao().ToString(), File.ReadAllText(Ambiente.ArquivoConfig));
             ambiente.EscreverConfig();
+            Assert.Equal(new Configuracao().ToString(), modelo.configuracao?.ToString());
         }
 
         [Fact]

@@ -20,6 +20,7 @@ namespace Bll
             {
                 var configuracaoPadrao = new Configuracao();
                 File.WriteAllText(ext, configuracaoPadrao.ToString());
+                configuracao = configuracaoPadrao;
             }
             else
             {
