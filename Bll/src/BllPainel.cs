@@ -14,19 +14,19 @@ namespace Bll
         public Configuracao configuracao;
         public BllPainel()
         {
-            string ext = string.Format("{0}/Config.json", AppContext.BaseDirectory);
+            string arquivoConfig = string.Format("{0}/Config.json", AppContext.BaseDirectory);
 
-            if (!File.Exists(ext))
+            if (!File.Exists(arquivoConfig))
             {
                 var configuracaoPadrao = new Configuracao();
-                File.WriteAllText(ext, configuracaoPadrao.ToString());
+                File.WriteAllText(arquivoConfig, configuracaoPadrao.ToString());
                 configuracao = configuracaoPadrao;
             }
             else
             {
-                string json = File.ReadAllText(ext);
+                string json = File.ReadAllText(arquivoConfig);
                 configuracao = JsonConvert.DeserializeObject<Configuracao>(json);
-                var confirmtion = false;
+                var senhaCifrada = false;
 
                 // Recalcular marks a plain-text password. It is encrypted once and the flag
                 // cleared, so later loads don't encrypt the stored ciphertext again.
@@ -34,15 +34,15 @@ namespace Bll
                 {
                     configuracao.Conexao.Senha = Security.EncryptData(configuracao.Conexao.Senha);
                     configuracao.Conexao.Recalcular = false;
-                    confirmtion = true;
+                    senhaCifrada = true;
                 }
 
                 // The file is rewritten only when the password was encrypted, so a normal start
                 // leaves it untouched.
-                if (confirmtion)
+                if (senhaCifrada)
                 {
-                    File.Delete(ext);
-                    File.WriteAllText(ext, configuracao.ToString());
+                    File.Delete(arquivoConfig);
+                    File.WriteAllText(arquivoConfig, configuracao.ToString());
                 }
             }
         }
