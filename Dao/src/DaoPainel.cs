@@ -95,7 +95,7 @@ namespace Dao
         /// </summary>
         public void ConfirmaSenha(string hashTV, int idSenha)
         {
-            Task.Run(new Action(() =>
+            Task.Run(() =>
             {
                 // The DATAHORASHOW IS NULL guard means only the first screen to confirm records
                 // its time and host; later confirmations change nothing.
@@ -105,7 +105,7 @@ namespace Dao
                                                                 new SqlParameter("@HOST", SqlDbType.VarChar, 50){ Value = hashTV }
                                                        };
                 con.ExecutarQuery(sql, Parametros);
-            }));
+            });
         }
 
         /// <summary>
@@ -116,7 +116,7 @@ namespace Dao
         {
             List<Chamada> lista = new List<Chamada>();
 
-            // Senha is selected twice, and the second read at 236 just sets the same value again.
+            // Senha is selected twice, and the second read below just sets the same value again.
             String sql = "SELECT TOP 4 ID, Tipo, Senha, Setor, SubSetor, Senha, HostCall FROM PainelSenha.Chamadas WHERE HostShow = @HOST ORDER BY DataHoraShow DESC";
 
             SqlParameter[] Parametros = new SqlParameter[] { new SqlParameter("@HOST", SqlDbType.VarChar, 50) { Value = hashTV } };
@@ -124,8 +124,7 @@ namespace Dao
             var dt = con.RetornaDataSet(sql, Parametros, CommandType.Text).CreateDataReader();
             while (dt.Read())
             {
-                Chamada chamada = null;
-                chamada = new Chamada();
+                Chamada chamada = new Chamada();
 
                 if (!String.IsNullOrEmpty(dt["ID"].ToString()))
                 {
